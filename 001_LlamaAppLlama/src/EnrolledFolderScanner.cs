@@ -14,7 +14,7 @@ namespace LlamaApp.Llama;
 /// <param name="ModelPath">The main GGUF file - the one a llama-server is pointed at.</param>
 /// <param name="MmprojPath">The vision projector, or <c>null</c> when there is none.</param>
 /// <param name="DraftPath">The draft model for speculative decoding, or <c>null</c> when there is none.</param>
-public sealed record EnrolledFolderModel(string Name, string ModelPath, string MmprojPath, string? DraftPath);
+public sealed record EnrolledFolderModel(string Name, string ModelPath, string? MmprojPath, string? DraftPath);
 
 /// <summary>
 /// Discovers the models under the user's "model folders" - any .gguf anywhere under any top folder,
@@ -210,7 +210,7 @@ public static class EnrolledFolderScanner
     /// Whether a file name is a speculative-decoding draft model: it starts with "mtp-", "dspark-",
     /// or "dflash-".
     /// </summary>
-    private static bool IsDraftName(string fileName)
+    internal static bool IsDraftName(string fileName)
         => fileName.StartsWith("mtp-", StringComparison.OrdinalIgnoreCase)
            || fileName.StartsWith("dspark-", StringComparison.OrdinalIgnoreCase)
            || fileName.StartsWith("dflash-", StringComparison.OrdinalIgnoreCase);
