@@ -2,7 +2,7 @@ namespace LlamaApp.Llama
 {
     using System.Text.Json.Serialization;
 
-    [JsonSerializable(typeof(global::LlamaManager.ModelsResponseDto), TypeInfoPropertyName = "ModelsResponseDto")]
+    [JsonSerializable(typeof(global::LlamaApp.Llama.LlamaManager.ModelsResponseDto), TypeInfoPropertyName = "ModelsResponseDto")]
     internal partial class LlamaJsonContext : JsonSerializerContext
     {
     }
