@@ -226,14 +226,14 @@ public static class EnrolledFolderScanner
         Dictionary<string, (string MainPath, string? MmprojPath, string? DraftPath)> byPath)
     {
         // The model's identity: its file stem, or a split set's base name.
-        List<IGrouping<string, (string MainPath, string? MmprojPath, string? DraftPath, string? ParentName)>> groups =
+        List<IGrouping<string, (string MainPath, string? MmprojPath, string? DraftPath, string? Stem)>> groups =
             byPath.Select(k => (MainPath: k.Value.MainPath,
                                 MmprojPath: k.Value.MmprojPath,
                                 DraftPath: k.Value.DraftPath,
-                                ParentName: StemOf(k.Value.MainPath)))
-                .Where(e => e.ParentName != null)
-                .GroupBy(e => e.ParentName!, StringComparer.OrdinalIgnoreCase)
-                .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase).ToList()!;
+                                Stem: StemOf(k.Value.MainPath)))
+                .Where(e => e.Stem != null)
+                .GroupBy(e => e.Stem!, StringComparer.OrdinalIgnoreCase)
+                .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase).ToList();
 
         // Pre-pass: an id that is unique across the whole scan must keep its plain name even if it
         // sorts after a clashing group's namespaced fallbacks - reserving a name used by any single
